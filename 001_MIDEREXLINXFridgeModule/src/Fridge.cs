@@ -1,0 +1,12 @@
+/*
+ * Declares an empty class that holds no fridge data, with only a parameterless constructor.
+ */
+namespace MIDEREX.LINX.FridgeModule
+{
+    public class Fridge
+    {
+        public Fridge()
+        {
+        }
+    }
+}
