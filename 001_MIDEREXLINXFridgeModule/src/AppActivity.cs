@@ -16,6 +16,7 @@ namespace MIDEREX.LINX.FridgeModule
         {
             // Set before base.OnCreate so code it runs can already reach this activity.
             App.AppActivity = this;
+            App.CurrentActivity = this;
 
             base.OnCreate(savedInstanceState);
             Window.SetBackgroundDrawable((ColorDrawable)BrandColour.BackgroundGrey);

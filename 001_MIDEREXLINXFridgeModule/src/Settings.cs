@@ -82,13 +82,13 @@ namespace MIDEREX.LINX.FridgeModule
             {
                 store.SetString(string.Format(BT_GUID, fridgeNumber), null, false);
                 store.SetString(string.Format(BT_NAME, fridgeNumber), null, false);
-                SetFridgeType(fridgeNumber, (int)FridgeType.Unknown);
+                SetFridgeType(fridgeNumber, (int)FridgeType.UnknownNoComms);
                 return;
             }
 
             store.SetString(string.Format(BT_GUID, fridgeNumber), guidValue.ToString(), false);
             store.SetString(string.Format(BT_NAME, fridgeNumber), name, false);
-            SetFridgeType(fridgeNumber, (int)FridgeType.Unknown);
+            SetFridgeType(fridgeNumber, (int)FridgeType.UnknownNoComms);
         }
 
         public static string GetFridgeName(int fridgeNumber)

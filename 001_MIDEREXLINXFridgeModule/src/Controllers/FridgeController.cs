@@ -4,13 +4,11 @@ using MIDEREX.LINX.FridgeModule.Controllers;
 using MIDEREX.LINX.FridgeModule.FridgeComms;
 using MIDEREX.LINX.FridgeModule.FridgeComms.Packets;
 using MIDEREX.LINX.FridgeModule.Models;
-using MIDEREX.LINX.FridgeModule.Shared.Generated;
 using MIDEREX.LINX.FridgeModule.Views;
 using System;
 using System.Threading.Tasks;
 using WelbeBex.Xplat;
 using WelbeBex.Xplat.UI;
-using WelbeBex.Xplat.UI.Alert;
 using WelbeBex.Xplat.UI.Droid;
 using static MIDEREX.LINX.FridgeModule.Views.LidLockButton;
 
@@ -96,7 +94,7 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
                 view.BackgroundColour = BrandColour.MediumGrey;
                 view.TitleText.Text = Strings.FridgeStatus;
                 view.TitleText.TextColour = BrandColour.LightText;
-                view.itemImage.IsHidden = true;
+                view.ItemImage.IsHidden = true;
 
             });
 
@@ -354,7 +352,7 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
             // finishes.
             SetFridgeActive(newFridgeNum);
 
-            int activeFridges = Settings.GetNumberOfFridges(forceInit: true);
+            int activeFridges = Settings.GetNumberOfFridges(activeOnly: true);
             var enableArrows = activeFridges > 1;
             updateNavButtons(enableArrows);
         }
@@ -364,7 +362,7 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
 
             SetFridgeActive(newFridgeNum);
 
-            int activeFridges = Settings.GetNumberOfFridges(forceInit: true);
+            int activeFridges = Settings.GetNumberOfFridges(activeOnly: true);
             var enableArrows = activeFridges > 1;
             updateNavButtons(enableArrows);
         }
@@ -425,7 +423,7 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
         /// </summary>
         void AddFridgeTapped(object sender, EventArgs e)
         {
-            var numFridgesSelect = Settings.GetNumberOfFridges(forceInit: false);
+            var numFridgesSelect = Settings.GetNumberOfFridges(activeOnly: false);
             FridgeBleManager.Instance(numFridgesSelect + 1);
             var fridgeToEdit = numFridgesSelect;
             fridgeNumber = fridgeToEdit;
@@ -457,7 +455,7 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
 
 
             var error = false;
-            for (int i = 0; i < Settings.GetNumberOfFridges(forceInit:false); i++)
+            for (int i = 0; i < Settings.GetNumberOfFridges(activeOnly: false); i++)
             {
                 if (Settings.IsActive(i)) //doesnt matter if connected, if there is a code there is a code
                 {
@@ -483,7 +481,7 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
            
             var fridgeName = "";
             var errorName = "";
-            for (int i = 0; i < Settings.GetNumberOfFridges(forceInit: false); i++)
+            for (int i = 0; i < Settings.GetNumberOfFridges(activeOnly: false); i++)
             {
                 if (Settings.IsActive(i)) //doesnt matter if connected, if there is a code there is a code
                 {

@@ -13,7 +13,6 @@ using WelbeBex.Xplat.UI.Droid;
 using Android.Content.Res;
 using Android.Widget;
 using Android.Content;
-using MIDEREX.LINX.FridgeModule.Resx;
 using MIDEREX.LINX.FridgeModule.FridgeComms;
 
 namespace MIDEREX.LINX.FridgeModule.Controllers
@@ -84,7 +83,7 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
             var relativeLayout = new RelativeLayout(Activity);
             var params1 = new RelativeLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent);
             // An id is needed because the title's Below rule refers to the logo by id.
-            miderexLogoImage.AsNative().Id = View.GenerateViewId();
+            miderexLogoImage.AsNative().Id = Android.Views.View.GenerateViewId();
             params1.AddRule(LayoutRules.AlignParentTop);
             miderexLogoImage.AsNative().SetPadding(0, 20.dp(), 0, 0);
             relativeLayout.AddView(miderexLogoImage.AsNative(), params1);
@@ -92,13 +91,13 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
             // The button gets a fixed height from Constants.DefaultLineHeight rather than wrapping
             // its text.
             var params2 = new RelativeLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent,  Constants.DefaultLineHeight);
-            okButton.AsNative().Id = View.GenerateViewId();
+            okButton.AsNative().Id = Android.Views.View.GenerateViewId();
             params2.AddRule(LayoutRules.AlignParentBottom);
             relativeLayout.AddView(okButton.AsNative(), params2);
 
             var params3 = new RelativeLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent);
             // The information label's Below rule refers to this id.
-            titleLabel.AsNative().Id = View.GenerateViewId();
+            titleLabel.AsNative().Id = Android.Views.View.GenerateViewId();
             params3.AddRule(LayoutRules.Below, miderexLogoImage.AsNative().Id);
             relativeLayout.AddView(titleLabel.AsNative(), params3);
             titleLabel.AsNative().SetPadding(0, 20.dp(), 0, 20.dp());

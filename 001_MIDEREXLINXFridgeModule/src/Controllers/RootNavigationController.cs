@@ -11,7 +11,6 @@ using WelbeBex.Xplat.UI;
 using Android.Widget;
 using Android.Runtime;
 using MIDEREX.LINX.FridgeModule.FridgeComms;
-using MIDEREX.LINX.FridgeModule.Resx;
 
 namespace MIDEREX.LINX.FridgeModule.Controllers
 {

@@ -581,7 +581,7 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms
 
       // Probing runs only for unknown or no-comms types. UnknownNoComms is stored first, so the
       // slot reads as no-comms if probing stops midway.
-      if (ft == FridgeType.Unknown || ft == FridgeType.ClassicBlueNoComms)
+      if (ft == FridgeType.UnknownNoComms || ft == FridgeType.ClassicBlueNoComms)
       {
         Settings.SetFridgeType(fridgeNumber, (int) FridgeType.UnknownNoComms);
         var fridgeType = await DetermineFridgeType();

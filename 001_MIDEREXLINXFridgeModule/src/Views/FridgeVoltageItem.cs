@@ -1,6 +1,5 @@
 using Android.Content;
 using MIDEREX.LINX.FridgeModule.FridgeComms.Packets;
-using MIDEREX.LINX.FridgeModule.Utilities;
 using Serilog;
 using WelbeBex.Xplat.UI;
 

@@ -1,0 +1,71 @@
+/*
+ * Stand-ins for Microsoft.AppCenter (AppCenter, Crashes, Analytics), which record what was
+ * started in appcenter.log in the phone's data folder, and for the Serilog LogDNA sink, which
+ * writes each event at its level and above to logs/logdna.log in the phone's data folder.
+ */
+using System;
+using System.IO;
+using System.Linq;
+using Serilog.Configuration;
+using Serilog.Core;
+using Serilog.Events;
+
+namespace Microsoft.AppCenter
+{
+    public static class AppCenter
+    {
+        public static void Start(string appSecret, params Type[] services)
+        {
+            Directory.CreateDirectory(Android.OS.Phone.DataFolder);
+            File.AppendAllText(Path.Combine(Android.OS.Phone.DataFolder, "appcenter.log"),
+                $"{DateTime.Now:O} started {string.Join(", ", services.Select(service => service.Name))} for {appSecret}{Environment.NewLine}");
+        }
+    }
+}
+
+namespace Microsoft.AppCenter.Crashes
+{
+    public class Crashes
+    {
+    }
+}
+
+namespace Microsoft.AppCenter.Analytics
+{
+    public class Analytics
+    {
+    }
+}
+
+namespace Serilog
+{
+    public static class LogDNALoggerConfigurationExtensions
+    {
+        class LogDNASink : ILogEventSink
+        {
+            readonly string appName;
+
+            public LogDNASink(string appName)
+            {
+                this.appName = appName;
+            }
+
+            public void Emit(LogEvent logEvent)
+            {
+                var folder = Path.Combine(Android.OS.Phone.DataFolder, "logs");
+                var properties = string.Join(" ", logEvent.Properties.Select(property => $"{property.Key}={property.Value}"));
+                lock (this)
+                {
+                    Directory.CreateDirectory(folder);
+                    File.AppendAllText(Path.Combine(folder, "logdna.log"),
+                        $"{logEvent.Timestamp:O} [{logEvent.Level}] {appName}: {logEvent.RenderMessage()} {logEvent.Exception} {properties}{Environment.NewLine}");
+                }
+            }
+        }
+
+        public static LoggerConfiguration LogDNA(this LoggerSinkConfiguration sinkConfiguration, string ingestionKey, string appName, string tags, LogEventLevel restrictedToMinimumLevel)
+        {
+            return sinkConfiguration.Sink(new LogDNASink(appName), restrictedToMinimumLevel);
+        }
+    }
+}

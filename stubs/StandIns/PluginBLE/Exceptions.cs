@@ -1,0 +1,24 @@
+// Stands in for Plugin.BLE's exceptions (DeviceConnectionException, DeviceDiscoverException).
+using System;
+
+namespace Plugin.BLE.Abstractions.Exceptions
+{
+    public class DeviceConnectionException : Exception
+    {
+        public DeviceConnectionException(Guid deviceId, string deviceName, string message) : base(message)
+        {
+            DeviceId = deviceId;
+            DeviceName = deviceName;
+        }
+
+        public Guid DeviceId { get; }
+        public string DeviceName { get; }
+    }
+
+    public class DeviceDiscoverException : Exception
+    {
+        public DeviceDiscoverException() : base("Could not discover devices")
+        {
+        }
+    }
+}
