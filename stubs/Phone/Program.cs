@@ -458,7 +458,7 @@ namespace Phone
 
         static string Label(View view)
         {
-            return view is TextView textView ? textView.Text ?? "" : (view as ImageView)?.Bitmap?.Name ?? "";
+            return view is TextView textView ? (textView.Text ?? "").Trim().Replace("\n", "\\n") : (view as ImageView)?.Bitmap?.Name ?? "";
         }
     }
 }

@@ -1,7 +1,8 @@
 /*
  * Stand-ins for Microsoft.AppCenter (AppCenter, Crashes, Analytics), which record what was
  * started in appcenter.log in the phone's data folder, and for the Serilog LogDNA sink, which
- * writes each event at its level and above to logs/logdna.log in the phone's data folder.
+ * writes each event at its level and above to logs/logdna.log in the phone's data folder,
+ * buffered until the logger is closed and flushed.
  */
 using System;
 using System.IO;
@@ -41,24 +42,37 @@ namespace Serilog
 {
     public static class LogDNALoggerConfigurationExtensions
     {
-        class LogDNASink : ILogEventSink
+        /// <summary>
+        /// Buffers the events, as the service's sink batches them, and writes what is left when
+        /// the logger is closed and flushed.
+        /// </summary>
+        class LogDNASink : ILogEventSink, IDisposable
         {
             readonly string appName;
+            readonly StreamWriter writer;
 
             public LogDNASink(string appName)
             {
                 this.appName = appName;
+                var folder = Path.Combine(Android.OS.Phone.DataFolder, "logs");
+                Directory.CreateDirectory(folder);
+                writer = new StreamWriter(Path.Combine(folder, "logdna.log"), true);
             }
 
             public void Emit(LogEvent logEvent)
             {
-                var folder = Path.Combine(Android.OS.Phone.DataFolder, "logs");
                 var properties = string.Join(" ", logEvent.Properties.Select(property => $"{property.Key}={property.Value}"));
-                lock (this)
+                lock (writer)
                 {
-                    Directory.CreateDirectory(folder);
-                    File.AppendAllText(Path.Combine(folder, "logdna.log"),
-                        $"{logEvent.Timestamp:O} [{logEvent.Level}] {appName}: {logEvent.RenderMessage()} {logEvent.Exception} {properties}{Environment.NewLine}");
+                    writer.WriteLine($"{logEvent.Timestamp:O} [{logEvent.Level}] {appName}: {logEvent.RenderMessage()} {logEvent.Exception} {properties}");
+                }
+            }
+
+            public void Dispose()
+            {
+                lock (writer)
+                {
+                    writer.Dispose();
                 }
             }
         }

@@ -27,18 +27,12 @@ namespace Plugin.BLE
         public event EventHandler ScanTimeoutElapsed;
 
         public int ScanTimeout { get; set; } = 10000;
-
         public bool IsScanning { get; private set; }
 
-        public IReadOnlyList<IDevice> ConnectedDevices
-        {
-            get { lock (sync) { return connected.ToArray(); } }
-        }
+        public IReadOnlyList<IDevice> ConnectedDevices { get { lock (sync) { return connected.ToArray(); } } }
 
-        /// <summary>
-        /// Reports each fridge in range, waits ScanTimeout ms, then raises ScanTimeoutElapsed; handler
-        /// exceptions come out of the returned task. No ConfigureAwait(false): stays on the caller's context.
-        /// </summary>
+        // Reports each fridge in range, waits ScanTimeout ms, then raises ScanTimeoutElapsed; handler
+        // exceptions come out of the returned task. No ConfigureAwait(false): stays on the caller's context.
         public async Task StartScanningForDevicesAsync()
         {
             IsScanning = true;
@@ -68,13 +62,10 @@ namespace Plugin.BLE
             // Checked and added under the lock, so a fridge switched off meanwhile drops it again.
             lock (sync)
             {
-                if (ble.State != BluetoothState.On)
+                if (ble.State != BluetoothState.On || fridge == null || !fridge.InRange)
                 {
-                    throw new DeviceConnectionException(deviceGuid, fridge?.Name, "Bluetooth is not on");
-                }
-                if (fridge == null || !fridge.InRange)
-                {
-                    throw new DeviceConnectionException(deviceGuid, fridge?.Name, $"Could not connect to device {deviceGuid}: no answer");
+                    string reason = ble.State != BluetoothState.On ? "Bluetooth is not on" : "no answer";
+                    throw new DeviceConnectionException(deviceGuid, fridge?.Name, $"Could not connect to device {deviceGuid}: {reason}");
                 }
 
                 var device = new SimulatedDevice(this, fridge, true);
@@ -89,9 +80,7 @@ namespace Plugin.BLE
             return Task.CompletedTask;
         }
 
-        /// <summary>
-        /// The matching connected devices turn Disconnected and stop notifying.
-        /// </summary>
+        // The matching connected devices turn Disconnected and stop notifying.
         internal void Disconnect(Predicate<SimulatedDevice> which)
         {
             List<SimulatedDevice> dropped;
@@ -107,16 +96,12 @@ namespace Plugin.BLE
 
 namespace Plugin.BLE.Abstractions
 {
+    // Accepted and ignored: the simulated link has one transport and never reconnects by itself.
     public struct ConnectParameters
     {
         public ConnectParameters(bool autoConnect, bool forceBleTransport)
         {
-            AutoConnect = autoConnect;
-            ForceBleTransport = forceBleTransport;
         }
-
-        public bool AutoConnect { get; }
-        public bool ForceBleTransport { get; }
     }
 }
 

@@ -36,14 +36,10 @@ namespace Plugin.BLE
         }
 
         public event EventHandler<BluetoothStateChangedArgs> StateChanged;
-
         internal SimulatedAdapter SimulatedAdapter { get; }
-
         public IAdapter Adapter => SimulatedAdapter;
 
-        /// <summary>
-        /// Settable by the host to switch Bluetooth on and off.
-        /// </summary>
+        // Settable by the host to switch Bluetooth on and off.
         public BluetoothState State
         {
             get { return state; }

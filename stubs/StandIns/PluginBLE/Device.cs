@@ -13,15 +13,15 @@ namespace Plugin.BLE
 {
     internal class SimulatedDevice : IDevice
     {
-        private static readonly Guid TxServiceId = Guid.Parse("0073d4a2-acfa-49f8-a2a7-757e2aa588ff");
-        private static readonly Guid TxCharId = Guid.Parse("0073d4a2-aacf-49f8-a2a7-757e2aa588ff");
-        private static readonly Guid ServiceId = Guid.Parse("49535343-fe7d-4ae5-8fa9-9fafd205e455");
-        private static readonly Guid NotifyCharId = Guid.Parse("49535343-1e4d-4bd9-ba61-23c647249616");
-        private static readonly Guid WriteCharId = Guid.Parse("49535343-8841-43f4-a8d4-ecbe34729bb3");
+        // Service UUID -> its characteristic UUIDs, as FridgeBleManager names them (TX; notify and write).
+        private static readonly Dictionary<Guid, Guid[]> Layout = new Dictionary<Guid, Guid[]>
+        {
+            { Guid.Parse("0073d4a2-acfa-49f8-a2a7-757e2aa588ff"), new[] { Guid.Parse("0073d4a2-aacf-49f8-a2a7-757e2aa588ff") } },
+            { Guid.Parse("49535343-fe7d-4ae5-8fa9-9fafd205e455"), new[] { Guid.Parse("49535343-1e4d-4bd9-ba61-23c647249616"), Guid.Parse("49535343-8841-43f4-a8d4-ecbe34729bb3") } }
+        };
 
         private readonly SimulatedAdapter adapter;
-        private readonly SimulatedCharacteristic notify;
-        private readonly SimulatedService[] services;
+        private readonly Dictionary<Guid, SimulatedCharacteristic> characteristics;
         private volatile bool isConnected;
 
         public SimulatedDevice(SimulatedAdapter adapter, SimulatedFridge fridge, bool isConnected)
@@ -29,46 +29,26 @@ namespace Plugin.BLE
             this.adapter = adapter;
             this.isConnected = isConnected;
             Fridge = fridge;
-
-            notify = new SimulatedCharacteristic(this);
-            services = new[]
-            {
-                new SimulatedService(TxServiceId, new Dictionary<Guid, SimulatedCharacteristic> { { TxCharId, new SimulatedCharacteristic(this) } }),
-                new SimulatedService(ServiceId, new Dictionary<Guid, SimulatedCharacteristic> { { NotifyCharId, notify }, { WriteCharId, new SimulatedCharacteristic(this) } })
-            };
+            characteristics = Layout.Values.SelectMany(ids => ids).ToDictionary(id => id, id => new SimulatedCharacteristic(this));
         }
 
         public SimulatedFridge Fridge { get; }
-
-        public string Name
-        {
-            get { return Fridge.Name; }
-        }
-
-        public Guid Id
-        {
-            get { return Fridge.Id; }
-        }
-
-        public DeviceState State
-        {
-            get { return isConnected ? DeviceState.Connected : DeviceState.Disconnected; }
-        }
+        public string Name => Fridge.Name;
+        public Guid Id => Fridge.Id;
+        public DeviceState State => isConnected ? DeviceState.Connected : DeviceState.Disconnected;
 
         public Task<IService> GetServiceAsync(Guid id)
         {
-            return Task.FromResult<IService>(services.FirstOrDefault(s => s.Id == id));
+            IService service = Layout.TryGetValue(id, out var ids) ? new SimulatedService(ids.ToDictionary(c => c, c => characteristics[c])) : null;
+            return Task.FromResult(service);
         }
 
-        public void Dispose()
-        {
-            adapter.Disconnect(d => d == this);
-        }
+        public void Dispose() => adapter.Disconnect(d => d == this);
 
         internal void Drop()
         {
             isConnected = false;
-            notify.Stop();
+            characteristics.Values.ToList().ForEach(c => c.Stop());
         }
     }
 
@@ -76,32 +56,23 @@ namespace Plugin.BLE
     {
         private readonly Dictionary<Guid, SimulatedCharacteristic> characteristics;
 
-        public SimulatedService(Guid id, Dictionary<Guid, SimulatedCharacteristic> characteristics)
+        public SimulatedService(Dictionary<Guid, SimulatedCharacteristic> characteristics)
         {
-            Id = id;
             this.characteristics = characteristics;
         }
 
-        public Guid Id { get; }
-
         public Task<ICharacteristic> GetCharacteristicAsync(Guid id)
         {
-            SimulatedCharacteristic characteristic;
-            characteristics.TryGetValue(id, out characteristic);
-            return Task.FromResult<ICharacteristic>(characteristic);
+            return Task.FromResult<ICharacteristic>(characteristics.TryGetValue(id, out var c) ? c : null);
         }
     }
 
-    /// <summary>
-    /// Every characteristic reads the status, takes command writes and can notify; the app uses
-    /// each one for only one of these.
-    /// </summary>
+    // Each characteristic can read the status, take command writes and notify; the app uses each for one.
     internal class SimulatedCharacteristic : ICharacteristic
     {
         private readonly object sync = new object();
-        private readonly object notifyGate = new object();
         private readonly SimulatedDevice device;
-        private Timer timer;
+        private volatile Timer timer; // set while subscribed
 
         public SimulatedCharacteristic(SimulatedDevice device)
         {
@@ -109,7 +80,6 @@ namespace Plugin.BLE
         }
 
         public event EventHandler<CharacteristicUpdatedEventArgs> ValueUpdated;
-
         public byte[] Value { get; private set; }
 
         public Task<byte[]> ReadAsync()
@@ -125,9 +95,7 @@ namespace Plugin.BLE
             return Task.FromResult(device.Fridge.Write(data));
         }
 
-        /// <summary>
-        /// Notifies once a second and right after each status change, on a timer thread.
-        /// </summary>
+        // Notifies once a second and right after each status change, on a timer thread.
         public Task StartUpdatesAsync()
         {
             CheckConnected();
@@ -139,46 +107,27 @@ namespace Plugin.BLE
                     timer = new Timer(Notify, null, 1000, 1000);
                 }
             }
-
             return Task.CompletedTask;
         }
 
         internal void Stop()
         {
+            device.Fridge.Changed -= OnFridgeChanged;
+            Interlocked.Exchange(ref timer, null)?.Dispose();
+        }
+
+        private void OnFridgeChanged(object sender, System.EventArgs e) => timer?.Change(0, 1000);
+
+        private void Notify(object state)
+        {
+            // One handler call at a time, as a BLE stack delivers them.
             lock (sync)
             {
                 if (timer != null)
                 {
-                    device.Fridge.Changed -= OnFridgeChanged;
-                    timer.Dispose();
-                    timer = null;
-                }
-            }
-        }
-
-        private void OnFridgeChanged(object sender, System.EventArgs e)
-        {
-            lock (sync)
-            {
-                timer?.Change(0, 1000);
-            }
-        }
-
-        private void Notify(object state)
-        {
-            // notifyGate keeps handlers one at a time; sync is not held while they run.
-            lock (notifyGate)
-            {
-                lock (sync)
-                {
-                    if (timer == null)
-                    {
-                        return;
-                    }
                     Value = device.Fridge.Status;
+                    ValueUpdated?.Invoke(this, new CharacteristicUpdatedEventArgs(this));
                 }
-
-                ValueUpdated?.Invoke(this, new CharacteristicUpdatedEventArgs(this));
             }
         }
 
@@ -194,13 +143,7 @@ namespace Plugin.BLE
 
 namespace Plugin.BLE.Abstractions
 {
-    public enum DeviceState
-    {
-        Disconnected,
-        Connecting,
-        Connected,
-        Limited
-    }
+    public enum DeviceState { Disconnected, Connecting, Connected, Limited }
 }
 
 namespace Plugin.BLE.Abstractions.Contracts
@@ -208,11 +151,8 @@ namespace Plugin.BLE.Abstractions.Contracts
     public interface IDevice : IDisposable
     {
         string Name { get; }
-
         Guid Id { get; }
-
         DeviceState State { get; }
-
         Task<IService> GetServiceAsync(Guid id);
     }
 
@@ -224,13 +164,9 @@ namespace Plugin.BLE.Abstractions.Contracts
     public interface ICharacteristic
     {
         event EventHandler<CharacteristicUpdatedEventArgs> ValueUpdated;
-
         byte[] Value { get; }
-
         Task<byte[]> ReadAsync();
-
         Task<bool> WriteAsync(byte[] data);
-
         Task StartUpdatesAsync();
     }
 }

@@ -7,12 +7,7 @@ namespace Plugin.BLE.Abstractions.Exceptions
     {
         public DeviceConnectionException(Guid deviceId, string deviceName, string message) : base(message)
         {
-            DeviceId = deviceId;
-            DeviceName = deviceName;
         }
-
-        public Guid DeviceId { get; }
-        public string DeviceName { get; }
     }
 
     public class DeviceDiscoverException : Exception
