@@ -193,7 +193,14 @@ namespace Phone
                     var fridge = SimulatedFridge.Find(words[1]);
                     if (words[2] == "status" && words.Length == 4)
                     {
-                        fridge.SetStatus(Convert.FromHexString(words[3]));
+                        try
+                        {
+                            fridge.SetStatus(Convert.FromHexString(words[3]));
+                        }
+                        catch (Exception e) when (e is FormatException || e is ArgumentException)
+                        {
+                            Notice("(phone) " + e.Message);
+                        }
                     }
                     else
                     {
