@@ -89,10 +89,12 @@ namespace Plugin.BLE
             return Task.FromResult(device.Fridge.Status);
         }
 
-        public Task<bool> WriteAsync(byte[] data)
+        // A write takes a moment on the air, as a real one does, before the fridge applies it.
+        public async Task<bool> WriteAsync(byte[] data)
         {
             CheckConnected();
-            return Task.FromResult(device.Fridge.Write(data));
+            await Task.Delay(20);
+            return device.Fridge.Write(data);
         }
 
         // Notifies once a second and right after each status change, on a timer thread.
