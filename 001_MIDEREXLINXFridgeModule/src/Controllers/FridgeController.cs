@@ -427,6 +427,7 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
             FridgeBleManager.Instance(numFridgesSelect + 1);
             var fridgeToEdit = numFridgesSelect;
             fridgeNumber = fridgeToEdit;
+            Settings.SetCurrentFridgeNumber(fridgeNumber);
 
             Settings.SetFridgeName(fridgeToEdit, Settings.GetFridgeName(fridgeNumber));
             updateUI();
