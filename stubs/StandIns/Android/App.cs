@@ -90,8 +90,6 @@ namespace Android.App
 
         public View CurrentFocus => Window.CurrentFocus;
 
-        public bool IsFinishing { get; private set; }
-
         public event EventHandler Finished;
 
         /// <summary>
@@ -117,7 +115,6 @@ namespace Android.App
 
         public void Finish()
         {
-            IsFinishing = true;
             Finished?.Invoke(this, EventArgs.Empty);
         }
     }

@@ -17,7 +17,6 @@ namespace WelbeBex.Xplat.UI
         Notification,
         OKAction,
         Waiting,
-        Failure,
     }
 
     public class Alert

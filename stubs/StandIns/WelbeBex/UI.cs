@@ -75,7 +75,6 @@ namespace WelbeBex.Xplat.UI
     {
         AspectFit,
         ScaleAspectFit = AspectFit,
-        AspectFill,
         CenterFit,
     }
 
@@ -125,7 +124,6 @@ namespace WelbeBex.Xplat.UI
     public enum FontSizeUnit
     {
         DeviceIndependentPixel,
-        Point,
     }
 
     public struct FontSizeValue
