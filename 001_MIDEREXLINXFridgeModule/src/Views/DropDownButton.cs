@@ -43,7 +43,7 @@ namespace MIDEREX.LINX.FridgeModule.Views
 
 			var row = new LinearLayout (context) { Orientation = Orientation.Horizontal };
 			row.AddView (Button.AsNative (), 0, Constants.DefaultLineHeight, layout => layout.Weight = 1);
-			row.AddView (Icon.AsNative (), Constants.DefaultLineHeight, Constants.DefaultLineHeight, layout => { });
+			row.AddView (Icon.AsNative (), Constants.DefaultLineHeight, Constants.DefaultLineHeight);
 			AddView (row, LayoutUtils.MatchParent, LayoutUtils.WrapContent);
 		}
 	}

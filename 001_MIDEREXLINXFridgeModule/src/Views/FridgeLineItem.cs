@@ -64,8 +64,8 @@ namespace MIDEREX.LINX.FridgeModule.Views
 			var row = new LinearLayout (context) { Orientation = Orientation.Horizontal };
 			row.AddView (TitleText.AsNative (), 0, LayoutUtils.MatchParent, layout => layout.Weight = 1);
 			row.AddView (ItemImage.AsNative (), 30.dp (), LayoutUtils.MatchParent, layout => layout.RightMargin = Constants.Padding / 2);
-			row.AddView (DescriptionText.AsNative (), LayoutUtils.WrapContent, LayoutUtils.MatchParent, layout => { });
-			row.AddView (DescriptionUnitsText.AsNative (), LayoutUtils.WrapContent, LayoutUtils.MatchParent, layout => { });
+			row.AddView (DescriptionText.AsNative (), LayoutUtils.WrapContent, LayoutUtils.MatchParent);
+			row.AddView (DescriptionUnitsText.AsNative (), LayoutUtils.WrapContent, LayoutUtils.MatchParent);
 			AddView (row, LayoutUtils.MatchParent, LayoutUtils.MatchParent);
 		}
 	}

@@ -97,8 +97,8 @@ namespace MIDEREX.LINX.FridgeModule.Views
 			stackView.AddView (FridgeNameLabel.AsNative (), LayoutUtils.MatchParent, LayoutUtils.WrapContent, layout => layout.TopMargin = Constants.Padding);
 
 			var tempRow = new LinearLayout (context) { Orientation = Orientation.Horizontal };
-			tempRow.AddView (currentTempLabel.AsNative (), LayoutUtils.WrapContent, LayoutUtils.WrapContent, layout => { });
-			tempRow.AddView (CurrentTempUnitsLabel.AsNative (), LayoutUtils.WrapContent, LayoutUtils.WrapContent, layout => { });
+			tempRow.AddView (currentTempLabel.AsNative (), LayoutUtils.WrapContent, LayoutUtils.WrapContent);
+			tempRow.AddView (CurrentTempUnitsLabel.AsNative (), LayoutUtils.WrapContent, LayoutUtils.WrapContent);
 			stackView.AddView (tempRow, LayoutUtils.WrapContent, LayoutUtils.WrapContent, layout => layout.Gravity = Android.Views.GravityFlags.CenterHorizontal);
 
 			stackView.AddView (SetTempButton.AsNative (), LayoutUtils.MatchParent, Constants.DefaultLineHeight, layout =>

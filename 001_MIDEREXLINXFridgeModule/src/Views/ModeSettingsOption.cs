@@ -46,7 +46,7 @@ namespace MIDEREX.LINX.FridgeModule.Views
 				layout.Weight = 1;
 				layout.LeftMargin = Constants.Padding;
 			});
-			row.AddView (modeValueButton.AsNative (), LayoutUtils.WrapContent, LayoutUtils.MatchParent, layout => { });
+			row.AddView (modeValueButton.AsNative (), LayoutUtils.WrapContent, LayoutUtils.MatchParent);
 			row.AddView (modeUnitsLabel.AsNative (), LayoutUtils.WrapContent, LayoutUtils.MatchParent, layout => layout.RightMargin = Constants.Padding);
 			AddView (row, LayoutUtils.MatchParent, LayoutUtils.MatchParent);
 		}

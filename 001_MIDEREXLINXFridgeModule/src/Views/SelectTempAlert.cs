@@ -52,9 +52,9 @@ namespace MIDEREX.LINX.FridgeModule.Views
 
 			var buttonSize = 50.dp ();
 			var row = new LinearLayout (activity) { Orientation = Orientation.Horizontal };
-			row.AddView (downButton.AsNative (), buttonSize, buttonSize, layout => { });
+			row.AddView (downButton.AsNative (), buttonSize, buttonSize);
 			row.AddView (valueLabel.AsNative (), 0, buttonSize, layout => layout.Weight = 1);
-			row.AddView (upButton.AsNative (), buttonSize, buttonSize, layout => { });
+			row.AddView (upButton.AsNative (), buttonSize, buttonSize);
 			contentView.AddView (row, -1, -2);
 		}
 

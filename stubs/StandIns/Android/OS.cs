@@ -77,19 +77,6 @@ namespace Android.OS
 
             public override void Post(SendOrPostCallback d, object state) => looper.Post(() => d(state));
 
-            public override void Send(SendOrPostCallback d, object state)
-            {
-                if (looper.IsCurrentThread)
-                {
-                    d(state);
-                    return;
-                }
-
-                var done = new ManualResetEventSlim();
-                looper.Post(() => { d(state); done.Set(); });
-                done.Wait();
-            }
-
             public override SynchronizationContext CreateCopy() => this;
         }
 
@@ -99,9 +86,6 @@ namespace Android.OS
         long order;
         bool running;
         bool busy;
-        Thread thread;
-
-        public bool IsCurrentThread => Thread.CurrentThread == thread;
 
         public void Post(Action action) => PostDelayed(action, 0);
 
@@ -120,7 +104,6 @@ namespace Android.OS
         /// </summary>
         public void Loop()
         {
-            thread = Thread.CurrentThread;
             SynchronizationContext.SetSynchronizationContext(new LooperSynchronizationContext(this));
             running = true;
             while (true)
