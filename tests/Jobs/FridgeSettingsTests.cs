@@ -80,8 +80,8 @@ namespace FridgeConnect.Tests.Jobs
                 phone.WaitFor(@"field ""Preset 3"" <[^\n]*\] 32 <[^\n]*\| °F <");
                 Assert.Matches(Selected("Temperature Units", "°F"), phone.Screen);
                 // 4 °C and target 3 °C as the fridge reports them in Fahrenheit.
-                var main = phone.Send("back");
-                Assert.Matches(@"39 <[^\n]*\| °F <", main);
+                phone.Send("back");
+                var main = phone.WaitFor(@"39 <[^\n]*\| °F <");
                 Assert.Contains("Set 37°F <", main);
             }
         }
