@@ -232,7 +232,7 @@ namespace Phone
                 return;
             }
 
-            var shown = Render(TopLayer(), out var lines);
+            var shown = Render(TopLayer(), out _);
             View view = null;
             if (int.TryParse(target, out var number) && number > 0 && number <= tappable.Count)
             {

@@ -65,12 +65,6 @@ namespace FridgeConnect.Tests.Unit
             Assert.Equal(1, Settings.GetPrevActiveFridge(1));
         }
 
-        [Fact]
-        public void ConnectCodeIsDerivedFromLastFourHexDigits()
-        {
-            Assert.Equal("2635", Settings.GetValueFromAddress("LINXF1A2B"));
-        }
-
         [Theory]
         [InlineData("LINXF1A2B", "2635", true)]
         [InlineData("LINXF1A2B", "5362", false)]

@@ -35,13 +35,9 @@ namespace Android.App
     {
         public static Context Context { get; private set; }
 
-        public Application()
+        protected Application(IntPtr javaReference, JniHandleOwnership transfer)
         {
             Context = this;
-        }
-
-        protected Application(IntPtr javaReference, JniHandleOwnership transfer) : this()
-        {
         }
 
         public virtual void OnCreate()
@@ -157,17 +153,12 @@ namespace Android.Content.PM
 {
     public enum LaunchMode
     {
-        Multiple,
-        SingleTop,
-        SingleTask,
-        SingleInstance,
+        SingleInstance = 3,
     }
 
     public enum ScreenOrientation
     {
-        Unspecified,
-        Landscape,
-        Portrait,
+        Portrait = 1,
     }
 
     public enum Permission

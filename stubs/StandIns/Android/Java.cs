@@ -33,7 +33,5 @@ namespace Android.Runtime
     public enum JniHandleOwnership
     {
         DoNotTransfer,
-        TransferLocalRef,
-        TransferGlobalRef,
     }
 }

@@ -14,7 +14,6 @@ namespace Android.Views
     public enum ViewStates
     {
         Visible = 0,
-        Invisible = 4,
         Gone = 8,
     }
 
@@ -23,11 +22,8 @@ namespace Android.Views
     {
         NoGravity = 0,
         CenterHorizontal = 1,
-        Left = 3,
-        Right = 5,
         CenterVertical = 16,
         Center = 17,
-        Top = 48,
         Bottom = 80,
     }
 
@@ -291,7 +287,6 @@ namespace Android.Views.InputMethods
     public enum ShowFlags
     {
         Implicit = 1,
-        Forced = 2,
     }
 
     [Flags]

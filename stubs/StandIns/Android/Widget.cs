@@ -152,9 +152,7 @@ namespace Android.Widget
     {
         public enum ScaleType
         {
-            Center,
-            CenterInside,
-            FitCenter,
+            FitCenter = 3,
         }
 
         public ImageView(Context context) : base(context)

@@ -64,7 +64,7 @@ namespace Plugin.BLE
 
 namespace Plugin.BLE.Abstractions
 {
-    public enum BluetoothState { Unknown, Unavailable, Unauthorized, TurningOn, On, TurningOff, Off }
+    public enum BluetoothState { On, Off }
 }
 
 namespace Plugin.BLE.Abstractions.Contracts

@@ -145,7 +145,7 @@ namespace Plugin.BLE
 
 namespace Plugin.BLE.Abstractions
 {
-    public enum DeviceState { Disconnected, Connecting, Connected, Limited }
+    public enum DeviceState { Disconnected, Connected }
 }
 
 namespace Plugin.BLE.Abstractions.Contracts

@@ -5,6 +5,7 @@
  * closed, replaced by another or cancelled with back.
  */
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using Android.App;
 using Android.Widget;
@@ -100,11 +101,7 @@ namespace WelbeBex.Xplat.UI
                 content.AddView(BottomCustomView.AsNative(), LayoutUtils.MatchParent, LayoutUtils.WrapContent);
             }
 
-            var buttons = new[] { PrimaryButton };
-            if (SecondaryButtons != null)
-            {
-                buttons = buttons.Concat(SecondaryButtons);
-            }
+            var buttons = new[] { PrimaryButton }.Concat(SecondaryButtons ?? new Button[0]).ToArray();
 
             for (int index = 0; index < buttons.Length; index++)
             {
@@ -145,17 +142,6 @@ namespace WelbeBex.Xplat.UI
             BottomCustomView?.AsNative().Parent?.RemoveView(BottomCustomView.AsNative());
             handler?.Invoke();
             result.TrySetResult(index);
-        }
-    }
-
-    static class ArrayExtensions
-    {
-        public static T[] Concat<T>(this T[] first, T[] second)
-        {
-            var all = new T[first.Length + second.Length];
-            first.CopyTo(all, 0);
-            second.CopyTo(all, first.Length);
-            return all;
         }
     }
 }

@@ -58,7 +58,6 @@ namespace WelbeBex.Xplat.UI
 
     public enum HorizontalGravity
     {
-        Left,
         Center,
         Centre = Center,
         Right,
@@ -66,9 +65,7 @@ namespace WelbeBex.Xplat.UI
 
     public enum VerticalGravity
     {
-        Top,
         Center,
-        Bottom,
     }
 
     public enum ImageScaleMode
