@@ -65,7 +65,7 @@ namespace WelbeBex.Xplat
     }
 
     /// <summary>
-    /// Keeps the settings in a JSON file in the phone's data folder, written on every change.
+    /// Keeps the settings in a JSON file in the phone's data folder, replaced whole on every change.
     /// </summary>
     class FileSettingsStore : ISettingsStore
     {
@@ -96,7 +96,8 @@ namespace WelbeBex.Xplat
                 }
 
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
-                File.WriteAllText(path, JsonSerializer.Serialize(all));
+                File.WriteAllText(path + ".new", JsonSerializer.Serialize(all));
+                File.Move(path + ".new", path, true);
             }
         }
 
