@@ -11,8 +11,9 @@ using Xunit;
 namespace FridgeConnect.Tests.Jobs
 {
     /// <summary>
-    /// App's public calls that nothing in the app calls yet, on an app started in this process as
-    /// the phone starts it; the only test here that starts the app in-process.
+    /// App's public calls that nothing in the app calls yet, and an interrupted permission request,
+    /// which the phone doesn't play, on an app started in this process as the phone starts it; the
+    /// only test here that starts the app in-process.
     /// </summary>
     [Collection("Phone state")]
     public class AppCallsTests
@@ -42,7 +43,7 @@ namespace FridgeConnect.Tests.Jobs
         }
 
         [Fact]
-        public void FoldersAreChosenOnceAndSwitchToRootControllerReplacesTheScreen()
+        public void FoldersAreChosenOnceAndSwitchToRootControllerReplacesTheScreenAndItsBackHandling()
         {
             PhoneState.DataFolder = Path.Combine(Path.GetTempPath(), "phone-test-" + Guid.NewGuid().ToString("N"));
             PhoneState.ExternalStorageMounted = true;
@@ -66,6 +67,19 @@ namespace FridgeConnect.Tests.Jobs
             Assert.Equal(documents, app.DocumentsFolder);
             Assert.Equal(cache, app.CacheFolder);
 
+            // A new install opens Fridge Settings over the main screen. A permission request that
+            // is interrupted comes back, as on Android, with empty arrays; the screen ignores it.
+            var firstRoot = (NavigationController)activity.ContentController;
+            var shown = 1;
+            for (var waited = 0; shown < 2 && waited < 300; waited++)
+            {
+                Thread.Sleep(100);
+                OnLooper(() => shown = firstRoot.Controllers.Length);
+            }
+
+            Assert.IsType<FridgeSettingsController>(firstRoot.Controllers[1]);
+            OnLooper(() => activity.OnRequestPermissionsResult(0, new string[0], new Android.Content.PM.Permission[0]));
+
             XContainerView oldView = null;
             var newRoot = new NavigationController(activity, new AppInfoController(activity));
             OnLooper(() =>
@@ -83,6 +97,17 @@ namespace FridgeConnect.Tests.Jobs
             }
 
             Assert.Null(oldView.Parent);
+
+            // The replaced main screens no longer take the back button: on a new main screen with
+            // nothing to go back to, back leaves the app.
+            var finished = false;
+            activity.Finished += (sender, e) => finished = true;
+            OnLooper(() =>
+            {
+                app.SwitchToRootController(new RootNavigationController(activity, new FridgeController(activity)));
+                activity.OnBackPressed();
+            });
+            Assert.True(finished);
         }
     }
 }

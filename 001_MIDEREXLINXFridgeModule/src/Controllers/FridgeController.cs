@@ -896,6 +896,8 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
 
             errorCodeReceiver.DataUpdatedEvent -= errorCodeDisplay;
             LocalBroadcastManager.GetInstance(Activity).UnregisterReceiver(errorCodeReceiver);
+
+            (Activity as BaseActivity).BackPressed -= HandleBackPressed;
         }
 
         void ShowSetButton(bool show)

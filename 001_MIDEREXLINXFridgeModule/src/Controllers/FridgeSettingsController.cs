@@ -243,8 +243,8 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
         {
             // Connecting resumes only for location-permission results, and only once every
             // permission the manager needs has been granted. Only the first requested permission's
-            // name is checked.
-            if (e.Permissions[0].Contains("_LOCATION")
+            // name is checked; an interrupted request delivers no permissions and is ignored.
+            if (e.Permissions.Length > 0 && e.Permissions[0].Contains("_LOCATION")
                 && FridgeBleManager.ArePermissionsGranted())
             {
                 Connect();
