@@ -296,9 +296,9 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
         /// </summary>
         async void SetTempTapped(object sender, EventArgs e)
         {
-            if (!FridgeBleManager.Instance(fridgeNumber).IsConnected)
+            if (!FridgeBleManager.Instance(fridgeNumber).IsConnected || FridgeBleManager.Instance(fridgeNumber).GetCurrentData() == null)
             {
-                Log.Error("Unable to set temp when no fridge connected");
+                Log.Error("Unable to set temp when no fridge connected or no data received");
                 return;
             }
 
