@@ -358,8 +358,8 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms
       try 
       {
         // Releases only when the count is zero, so a release that already came from
-        // HandleConnected is not repeated.
-        if (Semaphore.CurrentCount == 0)
+        // HandleConnected is not repeated. A slot that never scanned has no semaphore.
+        if (Semaphore != null && Semaphore.CurrentCount == 0)
         {
           Semaphore.Release();
         }
@@ -368,7 +368,6 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms
       {
         Log.Warning("BLE Timeout - " + e.Message);
       }
-      throw new Exception("Fridge Not found, timeout");
     }
 
     /// <summary>
