@@ -30,7 +30,8 @@ namespace MIDEREX.LINX.FridgeModule.Views
 		public async Task<string> EnterPinPrompt()
 		{
 			// Handlers are attached per prompt and detached after it closes, so the shared view
-			// never keeps handlers from an earlier prompt.
+			// never keeps handlers from an earlier prompt. Each prompt starts from an empty PIN.
+			contentView.pinLabel.Text = "";
 			for (int digIndex = 0; digIndex < contentView.numberButtons.Count; digIndex++)
 			{
 				contentView.numberButtons[digIndex].Actioned += ButtonActioned;
