@@ -130,8 +130,7 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms.Packets
 
             if (!IsValid(data))
             {
-                // Calling ToString on an array logs only its type name, not the bytes.
-                Log.Error("Fridge packet constructed with invalid data " + data.ToString());
+                Log.Error("Fridge packet constructed with invalid data " + BitConverter.ToString(data));
             }
         }
 
