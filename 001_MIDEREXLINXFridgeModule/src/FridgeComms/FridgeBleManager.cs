@@ -123,9 +123,7 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms
       // Plugin.BLE parameters: autoConnect off and BLE transport forced.
       ConnectParameters connectionParams = new ConnectParameters(false, true);
 
-      var guidToUse = Settings.GetFridgeGuid(fridgeNumber);
-
-      Guid connectionGuid = guidToUse.Value;
+      Guid connectionGuid = Settings.GetFridgeGuid(fridgeNumber).Value;
       Log.Debug("Attempt to connect to stored Fridge GUID: " + connectionGuid.ToString());
 
       Fridge = await BluetoothLECurrent.Adapter.ConnectToKnownDeviceAsync(connectionGuid, connectionParams, delayToken.Token);
@@ -399,11 +397,11 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms
 
       // The read must come first. CheckFridgeType needs CurrentData, and force skips the write
       // hold-off.
-      var s1 = await ReadCharacteristicsFromFridge(true);
+      await ReadCharacteristicsFromFridge(true);
 
       await CheckFridgeType();
 
-      var s2 = await SubscribeToCharacteristics();
+      var subscribed = await SubscribeToCharacteristics();
 
       // Save Fridge Guid
       if (Settings.GetFridgeGuid(fridgeNumber) != Fridge.Id)
@@ -414,7 +412,7 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms
 
       // Subscription success decides the final state. A failed initial read does not clear
       // IsConnected.
-      IsConnected = s2;
+      IsConnected = subscribed;
 
       try
       {
@@ -545,7 +543,7 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms
 
       // The first packet after a connect counts as an error change only when its code is non-zero.
       // After that, any difference counts.
-      if (CurrentData == null && packet.GetErrorCode() != 0)
+      if (CurrentData == null && packet.GetErrorCode() != FridgeToAppPacket.TBERR_OK)
       {
         errorCodeChanged = true;
       }
@@ -566,7 +564,7 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms
       CurrentData = packet;
 
       // A units value of 0 is stored as Celsius. Any other value is stored as not Celsius.
-      Settings.SetUnitsCelsius(fridgeNumber, packet.GetTempUnits() == 0);
+      Settings.SetUnitsCelsius(fridgeNumber, packet.GetTempUnits() == FridgePacket.SETTING_UNITS_CELSIUS);
 
       if (errorCodeChanged)
       {
@@ -601,8 +599,7 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms
         var service = await Fridge.GetServiceAsync(TX_UUID_SERVICE);
         var characteristic = await service.GetCharacteristicAsync(TX_UUID_CHAR);
 
-        byte[] data = null;
-        data = await characteristic.ReadAsync();
+        byte[] data = await characteristic.ReadAsync();
 
         // Forced reads, used on connect and during type probing, go through even inside the write
         // hold-off.
@@ -742,7 +739,7 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms
       int origDimValue = GetCurrentData().GetDimValue();
 
       // A current dim value of 0 asks for dim on. Any other value asks for dim off.
-      await SetDimFridgeAsync(origDimValue != 0 ? false : true);
+      await SetDimFridgeAsync(origDimValue != FridgePacket.SETTING_DIM_OFF ? false : true);
 
       await Task.Delay(2000);
 
@@ -752,7 +749,7 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms
       {
         bool monitorOnly = GetCurrentData().GetDimValue() == origDimValue;
 
-        await SetDimFridgeAsync(origDimValue != 0 ? true : false);
+        await SetDimFridgeAsync(origDimValue != FridgePacket.SETTING_DIM_OFF ? true : false);
 
         if (monitorOnly)
         {
@@ -784,11 +781,9 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms
       CurrentData = currentPacketData;
       BroadcastDataChanged(true);
 
-      AppToFridgePacket packetToSend = AppToFridgePacket.CreatePacket(1u, currentPacketData);    // Packet Containing the properties we wish to write to the fridge
+      AppToFridgePacket packetToSend = AppToFridgePacket.CreatePacket(AppToFridgePacket.CMD_STANDBY, currentPacketData);    // Packet Containing the properties we wish to write to the fridge
       packetToSend.LogPacketToConsole();
-      var sucess = await WriteDataToFridgeAsync(packetToSend);
-
-      return sucess;
+      return await WriteDataToFridgeAsync(packetToSend);
     }
 
     public async Task<bool> SetTempOnFridgeAsync(double tempInC)
@@ -818,9 +813,7 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms
       BroadcastDataChanged(true);
 
       AppToFridgePacket packetSettingTemp = AppToFridgePacket.CreatePacketSetTemp(currentPacketData, tempInC);
-      var sucess = await WriteDataToFridgeAsync(packetSettingTemp);
-
-      return sucess;
+      return await WriteDataToFridgeAsync(packetSettingTemp);
     }
 
     public async Task<bool> SetAbsVoltageOnFridgeAsync(int absVoltage)
@@ -837,10 +830,8 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms
       BroadcastDataChanged(true);
 
       // Send abs voltage
-      AppToFridgePacket packetSettingVoltage = AppToFridgePacket.CreatePacket(4u, currentPacketData);
-      var sucess = await WriteDataToFridgeAsync(packetSettingVoltage);
-
-      return sucess;
+      AppToFridgePacket packetSettingVoltage = AppToFridgePacket.CreatePacket(AppToFridgePacket.CMD_ABS, currentPacketData);
+      return await WriteDataToFridgeAsync(packetSettingVoltage);
     }
 
     public async Task<bool> SetDimFridgeAsync(bool dimScreen)
@@ -857,10 +848,8 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms
       BroadcastDataChanged(true);
 
       // Send Dim state
-      AppToFridgePacket packetSettingSetDim = AppToFridgePacket.CreatePacket(7u, currentPacketData);
-      var sucess = await WriteDataToFridgeAsync(packetSettingSetDim);
-
-      return sucess;
+      AppToFridgePacket packetSettingSetDim = AppToFridgePacket.CreatePacket(AppToFridgePacket.CMD_DIM, currentPacketData);
+      return await WriteDataToFridgeAsync(packetSettingSetDim);
     }
 
     public async Task<bool> SetLidLockEnabledFridgeAsync(bool lidLockEnabled)
@@ -877,10 +866,8 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms
       BroadcastDataChanged(true);
 
       // Send Lock Enabled State
-      AppToFridgePacket packetSettingLockEnabled = AppToFridgePacket.CreatePacket(5u, currentPacketData);
-      var sucess = await WriteDataToFridgeAsync(packetSettingLockEnabled);
-
-      return sucess;
+      AppToFridgePacket packetSettingLockEnabled = AppToFridgePacket.CreatePacket(AppToFridgePacket.CMD_LOCK_ENABLED, currentPacketData);
+      return await WriteDataToFridgeAsync(packetSettingLockEnabled);
     }
 
     public async Task<bool> SetLidLockEngagedFridgeAsync(bool lidLockEngaged)
@@ -897,10 +884,8 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms
       BroadcastDataChanged(true);
 
       // Send Lock Engaged State
-      AppToFridgePacket packetSettingLockEngaged = AppToFridgePacket.CreatePacket(6u, currentPacketData);
-      var sucess = await WriteDataToFridgeAsync(packetSettingLockEngaged);
-
-      return sucess;
+      AppToFridgePacket packetSettingLockEngaged = AppToFridgePacket.CreatePacket(AppToFridgePacket.CMD_LOCK_ENGAGED, currentPacketData);
+      return await WriteDataToFridgeAsync(packetSettingLockEngaged);
     }
 
     /// <summary>
@@ -920,10 +905,8 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms
 
       Settings.SetUnitsCelsius(fridgeNumber, celsius);
 
-      AppToFridgePacket packetSettingUnits = AppToFridgePacket.CreatePacket(3u, currentPacketData);
-      var sucess = await WriteDataToFridgeAsync(packetSettingUnits);
-
-      return sucess;
+      AppToFridgePacket packetSettingUnits = AppToFridgePacket.CreatePacket(AppToFridgePacket.CMD_SET_UNITS, currentPacketData);
+      return await WriteDataToFridgeAsync(packetSettingUnits);
     }
 
     /// <summary>
@@ -987,7 +970,7 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms
 
       // Only the fine location permission is checked and requested. Coarse location is listed but
       // never used.
-      if (Android.Support.V4.Content.ContextCompat.CheckSelfPermission(activity, (string)permissions[1]) != Android.Content.PM.Permission.Granted)
+      if (Android.Support.V4.Content.ContextCompat.CheckSelfPermission(activity, permissions[1]) != Android.Content.PM.Permission.Granted)
       {
         if (Android.Support.V4.App.ActivityCompat.ShouldShowRequestPermissionRationale(activity, permissions[1]))
         {
@@ -1008,7 +991,7 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms
     {
       string[] permissions = new string[] { Android.Manifest.Permission.AccessCoarseLocation, Android.Manifest.Permission.AccessFineLocation };
 
-      if (Android.Support.V4.Content.ContextCompat.CheckSelfPermission(App.CurrentActivity, (string)permissions[1]) != Android.Content.PM.Permission.Granted)
+      if (Android.Support.V4.Content.ContextCompat.CheckSelfPermission(App.CurrentActivity, permissions[1]) != Android.Content.PM.Permission.Granted)
       {
         return false;
       }
@@ -1051,17 +1034,17 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms
         as Android.Locations.LocationManager;
 
       // Reports enabled when the check throws. Only the GPS provider is tested.
-      bool networkEnabled = true;
+      bool gpsEnabled = true;
 
       try
       {
-        networkEnabled = locationManager.IsProviderEnabled(Android.Locations.LocationManager.GpsProvider);
+        gpsEnabled = locationManager.IsProviderEnabled(Android.Locations.LocationManager.GpsProvider);
       }
       catch (Exception)
       {
       }
 
-      return networkEnabled;
+      return gpsEnabled;
     }
   }
 }
