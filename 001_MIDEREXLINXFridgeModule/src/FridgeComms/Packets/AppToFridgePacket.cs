@@ -34,11 +34,7 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms.Packets
         private const uint BSBL_STANDBY = 0;
         private const uint BSBL_LOCK_ENABLED = 1;
         private const uint BSBL_LOCK_ENGAGED = 2;
-        /// <summary>
-        /// This shares bit 2 with BSBL_LOCK_ENGAGED, but setDim applies it to the BSET byte, not
-        /// BSBL.
-        /// </summary>
-        private const uint BSBL_DIM = 2;
+        private const uint BSET_DIM = 2;
 
         private const byte DEVICE_ID = 0xDD;
 
@@ -49,9 +45,9 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms.Packets
             byte standbyLockEngagedValues = 0;
             // The setting values are copied across as raw bit values, so their active-low meanings
             // carry over.
-            standbyLockEngagedValues = SetBitInByte(standbyLockEngagedValues, BSBL_STANDBY, (byte)transmitPacket.GetStandby());
-            standbyLockEngagedValues = SetBitInByte(standbyLockEngagedValues, BSBL_LOCK_ENABLED, (byte)transmitPacket.GetLockEnabled());
-            standbyLockEngagedValues = SetBitInByte(standbyLockEngagedValues, BSBL_LOCK_ENGAGED, (byte)transmitPacket.GetLockEngaged());
+            standbyLockEngagedValues = SetBitInByte(standbyLockEngagedValues, BSBL_STANDBY, transmitPacket.GetStandby());
+            standbyLockEngagedValues = SetBitInByte(standbyLockEngagedValues, BSBL_LOCK_ENABLED, transmitPacket.GetLockEnabled());
+            standbyLockEngagedValues = SetBitInByte(standbyLockEngagedValues, BSBL_LOCK_ENGAGED, transmitPacket.GetLockEngaged());
             newPacket.data[BSBL] = standbyLockEngagedValues;
             // The raw target byte is already in the fridge's current units and half-step form, so
             // no conversion is done.
@@ -123,7 +119,7 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms.Packets
         public void setDim(bool setDimOn)
         {
             this.data[BCMD] = CMD_DIM;
-            this.data[BSET] = SetBitInByte(this.data[BSET], BSBL_DIM, setDimOn ? SETTING_DIM_ON : SETTING_DIM_OFF);
+            this.data[BSET] = SetBitInByte(this.data[BSET], BSET_DIM, setDimOn ? SETTING_DIM_ON : SETTING_DIM_OFF);
             this.RecalculateChecksum();
         }
 
@@ -194,8 +190,8 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms.Packets
             Log.Verbose("DATA : " + BitConverter.ToString(this.data));
             Log.Verbose("Command set bit: " + data[BCMD].ToString("X2")); // Should just be 0
             Log.Verbose("Settings 1: " + data[BSBL].ToString("X2"));
-            Log.Verbose("Settings 1 Standby: " + ((GetBitFromByte(data[BSBL], 0) == SETTING_STANDBY_ON) ? "ON" : "OFF"));
-            Log.Verbose("Settings 1 Standby: " + ((GetBitFromByte(data[BSBL], 1) == SETTING_LOCK_ENABLED_YES) ? "ENABLED" : "DISABLED"));
+            Log.Verbose("Settings 1 Standby: " + ((GetBitFromByte(data[BSBL], BSBL_STANDBY) == SETTING_STANDBY_ON) ? "ON" : "OFF"));
+            Log.Verbose("Settings 1 Standby: " + ((GetBitFromByte(data[BSBL], BSBL_LOCK_ENABLED) == SETTING_LOCK_ENABLED_YES) ? "ENABLED" : "DISABLED"));
             Log.Verbose("Command set bit: " + data[BCMD].ToString("X2"));
             Log.Verbose("Valid: " + IsValid(data));
         }
@@ -210,8 +206,8 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms.Packets
             string toString = "DATA: " + BitConverter.ToString(this.data);
             toString += "Command set bit: " + data[BCMD].ToString("X2"); // Should just be 0
             toString += "Settings 1: " + data[BSBL].ToString("X2");
-            toString += "Settings 1 Standby: " + ((GetBitFromByte(data[BSBL], 0) == SETTING_STANDBY_ON) ? "ON" : "OFF");
-            toString += "Settings 1 Lock: " + ((GetBitFromByte(data[BSBL], 1) == SETTING_LOCK_ENABLED_YES) ? "ENABLED" : "DISABLED");
+            toString += "Settings 1 Standby: " + ((GetBitFromByte(data[BSBL], BSBL_STANDBY) == SETTING_STANDBY_ON) ? "ON" : "OFF");
+            toString += "Settings 1 Lock: " + ((GetBitFromByte(data[BSBL], BSBL_LOCK_ENABLED) == SETTING_LOCK_ENABLED_YES) ? "ENABLED" : "DISABLED");
             toString += "Valid: " + IsValid(data);
             return toString;
         }

@@ -45,16 +45,16 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms.Packets
         /// </summary>
         public static byte CalculateChecksum(byte[] packet)
         {
-            byte lengthInBytes = 0;
+            byte checksum = 0;
 
             for (int i = 0; i < (packet.Length - 1); i++)
             {
-                lengthInBytes += packet[i];
+                checksum += packet[i];
             }
 
-            lengthInBytes += 29;
+            checksum += 29;
 
-            return lengthInBytes;
+            return checksum;
         }
 
         /// <summary>
@@ -68,9 +68,9 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms.Packets
             }
 
             byte calculatedChecksum = CalculateChecksum(packet);
-            byte lengthInBytes = packet[packet.Length - 1];
+            byte receivedChecksum = packet[packet.Length - 1];
 
-            return lengthInBytes == calculatedChecksum;
+            return receivedChecksum == calculatedChecksum;
         }
 
         /// <summary>
@@ -120,8 +120,7 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms.Packets
                 return;
             }
 
-            string nextOutput = BitConverter.ToString(data);
-            Log.Debug("Data: " + nextOutput);
+            Log.Debug("Data: " + BitConverter.ToString(data));
         }
 
         public static double CtoF(double tempC)

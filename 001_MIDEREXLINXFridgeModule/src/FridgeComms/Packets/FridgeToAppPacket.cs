@@ -51,8 +51,7 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms.Packets
         public static FridgeToAppPacket CreateFromBase64(string base64)
         {
             byte[] packetData = Convert.FromBase64String(base64);
-            FridgeToAppPacket newPacket = new FridgeToAppPacket(packetData);
-            return newPacket;
+            return new FridgeToAppPacket(packetData);
         }
 
         /// <summary>
@@ -62,16 +61,16 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms.Packets
         public static FridgeToAppPacket CreateDemoPacket()
         {
             FridgeToAppPacket demoPacket = new FridgeToAppPacket();
-            demoPacket.data[0] = 0x00;
-            demoPacket.data[1] = 0x08;
-            demoPacket.data[2] = 0x00;
-            demoPacket.data[3] = 0x7A;
-            demoPacket.data[4] = 0x00;
-            demoPacket.data[5] = 0x93;
-            demoPacket.data[6] = 0x00;
-            demoPacket.data[7] = 0x00;
-            demoPacket.data[8] = 0x0A;
-            demoPacket.data[9] = 0x00;
+            demoPacket.data[TBTMSB] = 0x00;
+            demoPacket.data[TBTLSB] = 0x08;
+            demoPacket.data[TBVMSB] = 0x00;
+            demoPacket.data[TBVLSB] = 0x7A;
+            demoPacket.data[TBSET1] = 0x00;
+            demoPacket.data[TBSET2] = 0x93;
+            demoPacket.data[TBCERR] = 0x00;
+            demoPacket.data[TBSERR] = 0x00;
+            demoPacket.data[TBTSET] = 0x0A;
+            demoPacket.data[TBDVID] = 0x00;
             demoPacket.RecalculateChecksum();
 
             return demoPacket;
@@ -196,19 +195,19 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms.Packets
         }
 
         /// <summary>
-        /// Despite its name, the parameter is stored in whatever units the packet currently uses,
-        /// doubled only for Celsius. Set the units first, because the doubling depends on them.
+        /// The value is stored in whatever units the packet currently uses, doubled only for
+        /// Celsius. Set the units first, because the doubling depends on them.
         /// </summary>
-        public void SetTemp(int tempInC)
+        public void SetTemp(int temp)
         {
             if (GetTempUnits() == SETTING_UNITS_CELSIUS)
             {
                 // Half step is used when in celsius so we must multiply by 2
-                tempInC *= 2;
+                temp *= 2;
             }
 
-            this.data[TBTLSB] = (byte)(tempInC & 0xFF);
-            this.data[TBTMSB] = (byte)((tempInC >> 8) & 0xFF);
+            this.data[TBTLSB] = (byte)(temp & 0xFF);
+            this.data[TBTMSB] = (byte)((temp >> 8) & 0xFF);
             RecalculateChecksum();
         }
 
@@ -241,9 +240,7 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms.Packets
         /// </summary>
         public int GetTargetTempRaw()
         {
-            int temp = data[TBTSET];
-
-            return temp;
+            return data[TBTSET];
         }
 
         public void SetTargetTemp(double tempInC)
@@ -346,8 +343,6 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms.Packets
         /// </summary>
         public uint GetErrorCode()
         {
-            uint errorCode = TBERR_OK;
-
             // Check 6
             if ((this.data[TBSERR] & 0xFF) == 0x21)
             {
@@ -401,7 +396,7 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms.Packets
                 return TBERR_CHECK5;
             }
 
-            return errorCode;
+            return TBERR_OK;
         }
 
         /// <summary>
@@ -496,12 +491,12 @@ namespace MIDEREX.LINX.FridgeModule.FridgeComms.Packets
         /// </summary>
         public int GetAbsValue()
         {
-            int absValue1 = GetBitFromByte(this.data[TBSET1], TBSET1_ABS_MSB);
-            int absValue2 = GetBitFromByte(this.data[TBSET1], TBSET1_ABS_LSB);
+            int absMsb = GetBitFromByte(this.data[TBSET1], TBSET1_ABS_MSB);
+            int absLsb = GetBitFromByte(this.data[TBSET1], TBSET1_ABS_LSB);
 
             byte newAbsSetting = 0x00;
-            newAbsSetting = SetBitInByte(newAbsSetting, TBSET1_ABS_LSB, absValue2);
-            newAbsSetting = SetBitInByte(newAbsSetting, TBSET1_ABS_MSB, absValue1);
+            newAbsSetting = SetBitInByte(newAbsSetting, TBSET1_ABS_LSB, absLsb);
+            newAbsSetting = SetBitInByte(newAbsSetting, TBSET1_ABS_MSB, absMsb);
             return newAbsSetting;
         }
 
