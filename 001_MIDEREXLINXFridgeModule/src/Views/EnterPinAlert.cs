@@ -47,7 +47,7 @@ namespace MIDEREX.LINX.FridgeModule.Views
 			};
 			// The button result is ignored; the typed text is returned however the alert is
 			// closed.
-			int value = await pinAlert.OpenAsync(this.activity);
+			await pinAlert.OpenAsync(this.activity);
 
 			for (int digIndex = 0; digIndex < contentView.numberButtons.Count; digIndex++)
 			{

@@ -68,39 +68,37 @@ namespace MIDEREX.LINX.FridgeModule.Views
             var buttonSize = 50.dp();
             var stackView = new LinearLayout(context);
             stackView.Orientation = Orientation.Vertical;
-            stackView.AddView(pinLabel.AsNative(), -1, -2, layout => layout.Gravity = GravityFlags.CenterHorizontal);
+            stackView.AddView(pinLabel.AsNative(), LayoutUtils.MatchParent, LayoutUtils.WrapContent, layout => layout.Gravity = GravityFlags.CenterHorizontal);
 
-            var numRow2 = new LinearLayout(context);
-            numRow2.Orientation = Orientation.Horizontal;
-            // Rows are added top to bottom by the order of the AddView calls below, not by the row
-            // names; numRow2 holds 1 to 3 and is shown first.
-            for (int digRow = 1; digRow < 4; digRow++)
+            var oneToThreeRow = new LinearLayout(context);
+            oneToThreeRow.Orientation = Orientation.Horizontal;
+            for (int digIndex = 1; digIndex < 4; digIndex++)
             {
-                numRow2.AddView(numberButtons[digRow].AsNative(), buttonSize, buttonSize, layout =>
+                oneToThreeRow.AddView(numberButtons[digIndex].AsNative(), buttonSize, buttonSize, layout =>
                 {
-                    layout.MarginStart = (int)Constants.Padding / 2;
+                    layout.MarginStart = Constants.Padding / 2;
                     layout.Gravity = GravityFlags.CenterHorizontal;
                 });
             }
 
-            var numRow1 = new LinearLayout(context);
-            numRow1.Orientation = Orientation.Horizontal;
-            for (int digRow = 4; digRow < 7; digRow++)
+            var fourToSixRow = new LinearLayout(context);
+            fourToSixRow.Orientation = Orientation.Horizontal;
+            for (int digIndex = 4; digIndex < 7; digIndex++)
             {
-                numRow1.AddView(numberButtons[digRow].AsNative(), buttonSize, buttonSize, layout =>
+                fourToSixRow.AddView(numberButtons[digIndex].AsNative(), buttonSize, buttonSize, layout =>
                 {
-                    layout.MarginStart = (int)Constants.Padding / 2;
+                    layout.MarginStart = Constants.Padding / 2;
                     layout.Gravity = GravityFlags.CenterHorizontal;
                 });
             }
 
-            var numRow0 = new LinearLayout(context);
-            numRow0.Orientation = Orientation.Horizontal;
-            for (int digRow = 7; digRow < 10; digRow++)
+            var sevenToNineRow = new LinearLayout(context);
+            sevenToNineRow.Orientation = Orientation.Horizontal;
+            for (int digIndex = 7; digIndex < 10; digIndex++)
             {
-                numRow0.AddView(numberButtons[digRow].AsNative(), buttonSize, buttonSize, layout =>
+                sevenToNineRow.AddView(numberButtons[digIndex].AsNative(), buttonSize, buttonSize, layout =>
                 {
-                    layout.MarginStart = (int)Constants.Padding / 2;
+                    layout.MarginStart = Constants.Padding / 2;
                     layout.Gravity = GravityFlags.CenterHorizontal;
                 });
             }
@@ -109,40 +107,38 @@ namespace MIDEREX.LINX.FridgeModule.Views
             zeroDelRow.Orientation = Orientation.Horizontal;
             zeroDelRow.AddView(numberButtons[0].AsNative(), buttonSize, buttonSize, layout =>
             {
-                layout.MarginStart = (int)Constants.Padding / 2;
+                layout.MarginStart = Constants.Padding / 2;
                 layout.Gravity = GravityFlags.CenterHorizontal;
             });
             // DEL spans two keys plus the one margin between them, so with the 0 key it lines up
             // with the three-key rows above.
-            zeroDelRow.AddView(delButton.AsNative(), buttonSize * 2 + (int)Constants.Padding / 2, buttonSize, layout =>
+            zeroDelRow.AddView(delButton.AsNative(), buttonSize * 2 + Constants.Padding / 2, buttonSize, layout =>
             {
-                layout.MarginStart = (int)Constants.Padding / 2;
+                layout.MarginStart = Constants.Padding / 2;
                 layout.Gravity = GravityFlags.CenterHorizontal;
             });
 
-            // Minus two is wrap-content and minus one is match-parent for the width and height
-            // arguments.
-            stackView.AddView(numRow2, -2, -2, layout =>
+            stackView.AddView(oneToThreeRow, LayoutUtils.WrapContent, LayoutUtils.WrapContent, layout =>
             {
-                layout.TopMargin = (int)Constants.Padding / 2;
+                layout.TopMargin = Constants.Padding / 2;
                 layout.Gravity = GravityFlags.CenterHorizontal;
             });
-            stackView.AddView(numRow1, -2, -2, layout =>
+            stackView.AddView(fourToSixRow, LayoutUtils.WrapContent, LayoutUtils.WrapContent, layout =>
             {
-                layout.TopMargin = (int)Constants.Padding / 2;
+                layout.TopMargin = Constants.Padding / 2;
                 layout.Gravity = GravityFlags.CenterHorizontal;
             });
-            stackView.AddView(numRow0, -2, -2, layout =>
+            stackView.AddView(sevenToNineRow, LayoutUtils.WrapContent, LayoutUtils.WrapContent, layout =>
             {
-                layout.TopMargin = (int)Constants.Padding / 2;
+                layout.TopMargin = Constants.Padding / 2;
                 layout.Gravity = GravityFlags.CenterHorizontal;
             });
-            stackView.AddView(zeroDelRow, -2, -2, layout =>
+            stackView.AddView(zeroDelRow, LayoutUtils.WrapContent, LayoutUtils.WrapContent, layout =>
             {
-                layout.TopMargin = (int)Constants.Padding / 2;
+                layout.TopMargin = Constants.Padding / 2;
                 layout.Gravity = GravityFlags.CenterHorizontal;
             });
-            this.AddView(stackView, -1, -2);
+            this.AddView(stackView, LayoutUtils.MatchParent, LayoutUtils.WrapContent);
         }
     }
 }

@@ -29,14 +29,14 @@ namespace MIDEREX.LINX.FridgeModule.Views
 
 			if (currentData.IsInStandbyMode()) {
 				DescriptionText.Text = Strings.ModeStandby.ToUpper ();
-			} else if (currentData.GetCompressorStatus () == 1) {
+			} else if (currentData.GetCompressorStatus () == FridgePacket.SETTING_COMPRESSOR_STATUS_RUN) {
 				DescriptionText.Text = Strings.FridgeStateRunning;
-			} else if (currentData.GetCompressorStatus () == 0) {
+			} else if (currentData.GetCompressorStatus () == FridgePacket.SETTING_COMPRESSOR_STATUS_IDLE) {
 				DescriptionText.Text = Strings.FridgeStateIdle;
 			}
 
 			// An error code takes precedence over the mode text and turns the row red.
-			if (currentData.GetErrorCode () != 0) {
+			if (currentData.GetErrorCode () != FridgeToAppPacket.TBERR_OK) {
 				DescriptionText.Text = currentData.GetStatusError ();
 				BackgroundColour = BrandColour.Red;
 				DescriptionText.TextColour = BrandColour.DarkGrey;

@@ -56,15 +56,16 @@ namespace MIDEREX.LINX.FridgeModule.Views
 
 		private static Colour GetVoltageImageColour(float voltage, int batteryProtection)
 		{
-			// Below 16 V the supply is treated as a 12 V system, otherwise as 24 V. Protection
-			// levels 0 and 1 have their own thresholds, and any other value uses the highest pair.
+			// Below 16 V the supply is treated as a 12 V system, otherwise as 24 V. The low and
+			// medium protection levels have their own thresholds, and any other value uses the
+			// highest pair.
 			if (voltage < 16f)
 			{
-				if (batteryProtection == 0)
+				if (batteryProtection == FridgePacket.SETTING_ABS_LOW)
 				{
 					return GetColorFromRange(voltage, 10.1f, 11.1f);
 				}
-				if (batteryProtection == 1)
+				if (batteryProtection == FridgePacket.SETTING_ABS_MEDIUM)
 				{
 					return GetColorFromRange(voltage, 11.4f, 12.2f);
 				}
@@ -72,11 +73,11 @@ namespace MIDEREX.LINX.FridgeModule.Views
 			}
 			else
 			{
-				if (batteryProtection == 0)
+				if (batteryProtection == FridgePacket.SETTING_ABS_LOW)
 				{
 					return GetColorFromRange(voltage, 21.5f, 23f);
 				}
-				if (batteryProtection == 1)
+				if (batteryProtection == FridgePacket.SETTING_ABS_MEDIUM)
 				{
 					return GetColorFromRange(voltage, 24.1f, 25.3f);
 				}

@@ -55,7 +55,7 @@ namespace MIDEREX.LINX.FridgeModule.Views
 			row.AddView (downButton.AsNative (), buttonSize, buttonSize);
 			row.AddView (valueLabel.AsNative (), 0, buttonSize, layout => layout.Weight = 1);
 			row.AddView (upButton.AsNative (), buttonSize, buttonSize);
-			contentView.AddView (row, -1, -2);
+			contentView.AddView (row, LayoutUtils.MatchParent, LayoutUtils.WrapContent);
 		}
 
 		public async Task<int> SelectTempPrompt ()
