@@ -197,8 +197,7 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
                     return;
                 }
             }
-            var waitTime = 0.5f;
-            Async.DoAfter(waitTime, () => connectAllFridges());
+            Async.DoAfter(0.5f, () => connectAllFridges());
             
         }
 
@@ -423,13 +422,12 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
         /// </summary>
         void AddFridgeTapped(object sender, EventArgs e)
         {
-            var numFridgesSelect = Settings.GetNumberOfFridges(activeOnly: false);
-            FridgeBleManager.Instance(numFridgesSelect + 1);
-            var fridgeToEdit = numFridgesSelect;
-            fridgeNumber = fridgeToEdit;
+            var numFridges = Settings.GetNumberOfFridges(activeOnly: false);
+            FridgeBleManager.Instance(numFridges + 1);
+            fridgeNumber = numFridges;
             Settings.SetCurrentFridgeNumber(fridgeNumber);
 
-            Settings.SetFridgeName(fridgeToEdit, Settings.GetFridgeName(fridgeNumber));
+            Settings.SetFridgeName(fridgeNumber, Settings.GetFridgeName(fridgeNumber));
             updateUI();
             updateNavButtons(true);
             ResetDataValues();
@@ -515,7 +513,7 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
                 PrimaryButton = new Alert.Button() { Label=Strings.AlertButtonLabelOK, Handler= () => { return; } },
                 Cancellable = true
             };
-            alert.Open((XViewController)this);
+            alert.Open(this);
         }
 
         void updateUI()
@@ -824,7 +822,7 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
                     config.Weight = 1;
                 });
 
-                container.AddView(imageContainer, -1, -2, config => config.TopMargin = Constants.PaddingList);
+                container.AddView(imageContainer, LayoutUtils.MatchParent, LayoutUtils.WrapContent, config => config.TopMargin = Constants.PaddingList);
             }
 
             //anchor these right at the bottom regardless of screensize
@@ -854,28 +852,28 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
 
             buttonContainer.AddView(prevButton.AsNative(), LayoutUtils.MatchParent, Android.Widget.RelativeLayout.LayoutParams.WrapContent, (config) =>
             {
-                ((Android.Widget.LinearLayout.LayoutParams)config).Weight = 1;
+                config.Weight = 1;
             });
 
 
             buttonContainer.AddView(nextButton.AsNative(), LayoutUtils.MatchParent, Android.Widget.RelativeLayout.LayoutParams.WrapContent, (config) =>
             {
-                ((Android.Widget.LinearLayout.LayoutParams)config).Weight = 1;
+                config.Weight = 1;
             });
 
             buttonContainer.AddView(alertButton.AsNative(), LayoutUtils.MatchParent, Android.Widget.RelativeLayout.LayoutParams.WrapContent, (config) =>
             {
-                ((Android.Widget.LinearLayout.LayoutParams)config).Weight = 1;
+                config.Weight = 1;
             });
 
             buttonContainer.AddView(addFridgeButton.AsNative(), LayoutUtils.MatchParent, Android.Widget.RelativeLayout.LayoutParams.WrapContent, (config) =>
             {
-                ((Android.Widget.LinearLayout.LayoutParams)config).Weight = 1;
+                config.Weight = 1;
             });
 
             buttonContainer.AddView(settingsButton.AsNative(), LayoutUtils.MatchParent, Android.Widget.RelativeLayout.LayoutParams.WrapContent, (config) =>
             {
-                ((Android.Widget.LinearLayout.LayoutParams)config).Weight = 1;
+                config.Weight = 1;
             });
 
 

@@ -66,14 +66,14 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
                 view.BorderWidth = 0;
                 view.BackgroundColour = BrandColour.MediumGrey;
                 view.TextColour = BrandColour.LightText;
-                view.Font = (Font)SystemFont.Medium(BrandFont.Medium);
+                view.Font = SystemFont.Medium(BrandFont.Medium);
                 view.Text = Settings.GetFridgeName(fridgeNumber);
             });
 
             bluetoothConnectButton = CreateView<DropDownButton>(view =>
             {
                 view.Icon.IsHidden = true;
-                view.Button.Font = (Font)SystemFont.Regular(BrandFont.Medium);
+                view.Button.Font = SystemFont.Regular(BrandFont.Medium);
                 view.Button.Actioned += ConnectButtonTapped;
             });
 
@@ -82,7 +82,7 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
                 view.IsEnabled = false;
                 view.Icon.IsHidden = true;
                 view.Button.Text = Strings.FridgeSettingsDisconnect;
-                view.Button.Font = (Font)SystemFont.Regular(BrandFont.Medium);
+                view.Button.Font = SystemFont.Regular(BrandFont.Medium);
                 view.Button.Actioned += DisconnectButtonTapped;
             });
 
@@ -90,9 +90,9 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
             {
                 view.BackgroundColour = BrandColour.MediumGrey;
                 view.TitleText.Text = Strings.TempUnitsLabel;
-                view.TitleText.Font = (Font)SystemFont.Regular(BrandFont.Medium);
+                view.TitleText.Font = SystemFont.Regular(BrandFont.Medium);
                 view.DescriptionText.Text = Strings.DegreesCelsius;
-                view.DescriptionText.Font = (Font)SystemFont.Regular(BrandFont.Medium);
+                view.DescriptionText.Font = SystemFont.Regular(BrandFont.Medium);
                 view.DescriptionText.TextColour = BrandColour.ThemeColour;
             });
 
@@ -113,9 +113,9 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
             {
                 view.BackgroundColour = BrandColour.MediumGrey;
                 view.TitleText.Text = Strings.FridgeSettingsAbsVoltageTitle;
-                view.TitleText.Font = (Font)SystemFont.Regular(BrandFont.Medium);
+                view.TitleText.Font = SystemFont.Regular(BrandFont.Medium);
                 view.DescriptionText.Text = Strings.FridgeSettingsAbsVoltageLow;
-                view.DescriptionText.Font = (Font)SystemFont.Regular(BrandFont.Medium);
+                view.DescriptionText.Font = SystemFont.Regular(BrandFont.Medium);
                 view.DescriptionText.TextColour = BrandColour.ThemeColour;
             });
 
@@ -162,7 +162,7 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
 
             mode1SettingsOption = CreateView<ModeSettingsOption>(view =>
             {
-                view.modeNameText.Font = (Font)SystemFont.Regular(BrandFont.Medium);
+                view.modeNameText.Font = SystemFont.Regular(BrandFont.Medium);
                 view.modeNameText.Text = Settings.GetModeName(fridgeNumber, 1);
 
                 view.modeValueButton.Actioned += SetMode1Value;
@@ -170,7 +170,7 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
 
             mode2SettingsOption = CreateView<ModeSettingsOption>(view =>
             {
-                view.modeNameText.Font = (Font)SystemFont.Regular(BrandFont.Medium);
+                view.modeNameText.Font = SystemFont.Regular(BrandFont.Medium);
                 view.modeNameText.Text = Settings.GetModeName(fridgeNumber, 2);
 
                 view.modeValueButton.Actioned += SetMode2Value;
@@ -178,7 +178,7 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
 
             mode3SettingsOption = CreateView<ModeSettingsOption>(view =>
             {
-                view.modeNameText.Font = (Font)SystemFont.Regular(BrandFont.Medium);
+                view.modeNameText.Font = SystemFont.Regular(BrandFont.Medium);
                 view.modeNameText.Text = Settings.GetModeName(fridgeNumber, 3);
 
                 view.modeValueButton.Actioned += SetMode3Value;
@@ -189,7 +189,7 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
                 view.IsEnabled = true;
                 view.Icon.IsHidden = true;
                 view.Button.Text = Strings.FridgeSettingsDelete;
-                view.Button.Font = (Font)SystemFont.Regular(BrandFont.Medium);
+                view.Button.Font = SystemFont.Regular(BrandFont.Medium);
                 view.Button.Actioned += DeleteButtonTapped;
             });
 
@@ -301,10 +301,10 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
                     default:
                         absVoltageLine.DescriptionText.Text = Strings.FridgeSettingsAbsVoltageLow;
                         break;
-                    case 1:
+                    case FridgePacket.SETTING_ABS_MEDIUM:
                         absVoltageLine.DescriptionText.Text = Strings.FridgeSettingsAbsVoltageMedLong;
                         break;
-                    case 2:
+                    case FridgePacket.SETTING_ABS_HIGH:
                         absVoltageLine.DescriptionText.Text = Strings.FridgeSettingsAbsVoltageHigh;
                         break;
                 }
@@ -316,12 +316,12 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
                 // A dim value of 1 selects segment 0 (low brightness); any other value selects
                 // segment 1. BrightnessChanged sends the inverse mapping back: segment 0 means dim
                 // is true.
-                displayBrightnessSegment.SelectedSegment = dim == 1 ? 0 : 1;
+                displayBrightnessSegment.SelectedSegment = dim == FridgePacket.SETTING_DIM_ON ? 0 : 1;
 
                 lidLockSegment.IsEnabled = isLidLockSupported();
                 // A raw lock value of 0 means enabled, so segment 1 ("enabled") is selected for 0
                 // and segment 0 for any other value.
-                bool isLockEnabled = currentData.GetLockEnabled() == 0;
+                bool isLockEnabled = currentData.GetLockEnabled() == FridgePacket.SETTING_LOCK_ENABLED_YES;
                 lidLockSegment.SelectedSegment = isLockEnabled ? 1 : 0;
 
                 temperatureUnitsLine.DescriptionText.Text = Settings.DegreesTempUnitsCharacter(fridgeNumber);
@@ -329,7 +329,7 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
                 temperatureUnitsSegment.IsEnabled = true;
                 // A temperature-units value of 0 selects segment 0 (Celsius); any non-zero value
                 // selects segment 1 (Fahrenheit). TempUnitsChanged sends true for segment 0.
-                temperatureUnitsSegment.SelectedSegment = currentData.GetTempUnits() == 0 ? 0 : 1;
+                temperatureUnitsSegment.SelectedSegment = currentData.GetTempUnits() == FridgePacket.SETTING_UNITS_CELSIUS ? 0 : 1;
             }
             else
             {
@@ -453,8 +453,7 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
         {
             HideKeyboard();
 
-            string result = await new EnterPinAlert(Activity, this).EnterPinPrompt();
-            return result;
+            return await new EnterPinAlert(Activity, this).EnterPinPrompt();
         }
 
         private async void AbsVoltageChanged(object sender, EventArgs e)
@@ -713,8 +712,7 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
                     Cancellable = false
                 };
 
-                var result = await alert.OpenAsync(Activity);
-                var index = result;
+                var index = await alert.OpenAsync(Activity);
                 // Here Cancel is the primary button at result 0, so fridge buttons start at 1 and
                 // index - 1 gives the position in FridgeDeviceList.
                 if (index == 0) // Cancel
@@ -803,87 +801,86 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
 
             var scrollView = new ScrollView(Activity);
             // this needs adding in order for the scroll to not hide under the nav bar
-            View.AddView(scrollView, -1, -1, config => config.TopMargin = 48.dp());
+            View.AddView(scrollView, LayoutUtils.MatchParent, LayoutUtils.MatchParent, config => config.TopMargin = 48.dp());
 
             var linearLayout = new Android.Widget.LinearLayout(Activity);
             linearLayout.Orientation = Android.Widget.Orientation.Vertical;
-            // A height of -2 means wrap content, so the list can grow taller than the screen and
-            // scroll.
-            scrollView.AddView(linearLayout, -1, -2, config =>
+            // Wrapping its content lets the list grow taller than the screen and scroll.
+            scrollView.AddView(linearLayout, LayoutUtils.MatchParent, LayoutUtils.WrapContent, config =>
             {
             });
 
             var nameTextBackground = new FrameLayout(Activity);
             nameTextBackground.SetBackgroundColor((Color)fridgeNameText.BackgroundColour);
             fridgeNameText.SetPadding(8.dp(), 2.dp(), 8.dp(), 2.dp());
-            nameTextBackground.AddView(fridgeNameText.AsNative(), -2, -2, config =>
+            nameTextBackground.AddView(fridgeNameText.AsNative(), LayoutUtils.WrapContent, LayoutUtils.WrapContent, config =>
             {
                 config.LeftMargin = Constants.Padding;
                 config.Gravity = GravityFlags.CenterVertical;
             });
-            linearLayout.AddView(nameTextBackground, -1, Constants.DefaultLineHeight, config =>
+            linearLayout.AddView(nameTextBackground, LayoutUtils.MatchParent, Constants.DefaultLineHeight, config =>
             {
                 config.TopMargin = Constants.PaddingList;
             });
 
-            linearLayout.AddView(bluetoothConnectButton.AsNative(), -1, -2, config =>
+            linearLayout.AddView(bluetoothConnectButton.AsNative(), LayoutUtils.MatchParent, LayoutUtils.WrapContent, config =>
             {
                 config.TopMargin = Constants.PaddingList;
             });
 
-            linearLayout.AddView(bluetoothDisconnectButton.AsNative(), -1, -2, config =>
+            linearLayout.AddView(bluetoothDisconnectButton.AsNative(), LayoutUtils.MatchParent, LayoutUtils.WrapContent, config =>
             {
                 config.TopMargin = Constants.PaddingList;
             });
 
             temperatureUnitsLine.SetPadding(Constants.Padding, 0, Constants.Padding, 0);
-            linearLayout.AddView(temperatureUnitsLine.AsNative(), -1, Constants.DefaultLineHeight, config =>
+            linearLayout.AddView(temperatureUnitsLine.AsNative(), LayoutUtils.MatchParent, Constants.DefaultLineHeight, config =>
             {
                 config.TopMargin = Constants.PaddingList;
             });
 
-            linearLayout.AddView(temperatureUnitsSegment.AsNative(), -1, Constants.DefaultLineHeight, config =>
+            linearLayout.AddView(temperatureUnitsSegment.AsNative(), LayoutUtils.MatchParent, Constants.DefaultLineHeight, config =>
             {
                 config.TopMargin = Constants.PaddingList;
             });
 
             absVoltageLine.SetPadding(Constants.Padding, 0, Constants.Padding, 0);
-            linearLayout.AddView(absVoltageLine.AsNative(), -1, Constants.DefaultLineHeight, config =>
+            linearLayout.AddView(absVoltageLine.AsNative(), LayoutUtils.MatchParent, Constants.DefaultLineHeight, config =>
             {
                 config.TopMargin = Constants.PaddingList;
             });
 
-            linearLayout.AddView(absVoltageSegment.AsNative(), -1, Constants.DefaultLineHeight, config =>
+            linearLayout.AddView(absVoltageSegment.AsNative(), LayoutUtils.MatchParent, Constants.DefaultLineHeight, config =>
             {
                 config.TopMargin = Constants.PaddingList;
             });
 
-            linearLayout.AddView(displayBrightnessSegment.AsNative(), -1, Constants.DefaultLineHeight, config =>
+            linearLayout.AddView(displayBrightnessSegment.AsNative(), LayoutUtils.MatchParent, Constants.DefaultLineHeight, config =>
             {
                 config.TopMargin = Constants.PaddingList;
             });
 
-            linearLayout.AddView(lidLockSegment.AsNative(), -1, Constants.DefaultLineHeight, config =>
+            linearLayout.AddView(lidLockSegment.AsNative(), LayoutUtils.MatchParent, Constants.DefaultLineHeight, config =>
             {
                 config.TopMargin = Constants.PaddingList;
             });
 
-            linearLayout.AddView(mode1SettingsOption.AsNative(), -1, Constants.DefaultLineHeight, config =>
+            linearLayout.AddView(mode1SettingsOption.AsNative(), LayoutUtils.MatchParent, Constants.DefaultLineHeight, config =>
             {
                 config.TopMargin = Constants.PaddingList;
             });
 
-            linearLayout.AddView(mode2SettingsOption.AsNative(), -1, Constants.DefaultLineHeight, config =>
+            linearLayout.AddView(mode2SettingsOption.AsNative(), LayoutUtils.MatchParent, Constants.DefaultLineHeight, config =>
             {
                 config.TopMargin = Constants.PaddingList;
             });
 
-            linearLayout.AddView(mode3SettingsOption.AsNative(), -1, Constants.DefaultLineHeight, config =>
+            linearLayout.AddView(mode3SettingsOption.AsNative(), LayoutUtils.MatchParent, Constants.DefaultLineHeight, config =>
             {
                 config.TopMargin = Constants.PaddingList;
             });
 
-            linearLayout.AddView(deleteFridgeButton.AsNative(), -1, Constants.DefaultLineHeight, config =>
+            linearLayout.AddView(deleteFridgeButton.AsNative(), LayoutUtils.MatchParent, Constants.DefaultLineHeight, config =>
             {
                 config.TopMargin = Constants.PaddingList;
             });

@@ -22,7 +22,7 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
         {
             get
             {
-                var navConf = new NavigationBarConfiguration()
+                return new NavigationBarConfiguration()
                 {
                     BackgroundColour = BrandColour.MediumGrey,
                     BackButtonImage = Icon.Image("arrow-left", 20, (Android.Graphics.Color)Colour.White),
@@ -31,8 +31,6 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
                     TitleColour = Colour.White,
                     ShowsSeparator = false
                 };
-
-                return navConf;
             }
         }
 

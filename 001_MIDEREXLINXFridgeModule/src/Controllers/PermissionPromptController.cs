@@ -81,32 +81,32 @@ namespace MIDEREX.LINX.FridgeModule.Controllers
             // the logo and the information text below the title, so those two follow the logo's
             // height.
             var relativeLayout = new RelativeLayout(Activity);
-            var params1 = new RelativeLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent);
+            var logoParams = new RelativeLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent);
             // An id is needed because the title's Below rule refers to the logo by id.
             miderexLogoImage.AsNative().Id = Android.Views.View.GenerateViewId();
-            params1.AddRule(LayoutRules.AlignParentTop);
+            logoParams.AddRule(LayoutRules.AlignParentTop);
             miderexLogoImage.AsNative().SetPadding(0, 20.dp(), 0, 0);
-            relativeLayout.AddView(miderexLogoImage.AsNative(), params1);
+            relativeLayout.AddView(miderexLogoImage.AsNative(), logoParams);
 
             // The button gets a fixed height from Constants.DefaultLineHeight rather than wrapping
             // its text.
-            var params2 = new RelativeLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent,  Constants.DefaultLineHeight);
+            var buttonParams = new RelativeLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent,  Constants.DefaultLineHeight);
             okButton.AsNative().Id = Android.Views.View.GenerateViewId();
-            params2.AddRule(LayoutRules.AlignParentBottom);
-            relativeLayout.AddView(okButton.AsNative(), params2);
+            buttonParams.AddRule(LayoutRules.AlignParentBottom);
+            relativeLayout.AddView(okButton.AsNative(), buttonParams);
 
-            var params3 = new RelativeLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent);
+            var titleParams = new RelativeLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent);
             // The information label's Below rule refers to this id.
             titleLabel.AsNative().Id = Android.Views.View.GenerateViewId();
-            params3.AddRule(LayoutRules.Below, miderexLogoImage.AsNative().Id);
-            relativeLayout.AddView(titleLabel.AsNative(), params3);
+            titleParams.AddRule(LayoutRules.Below, miderexLogoImage.AsNative().Id);
+            relativeLayout.AddView(titleLabel.AsNative(), titleParams);
             titleLabel.AsNative().SetPadding(0, 20.dp(), 0, 20.dp());
 
             // The information label gets no id, because no other rule points at it.
-            var params4 = new RelativeLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent);
-            params4.AddRule(LayoutRules.Below, titleLabel.AsNative().Id);
+            var informationParams = new RelativeLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent);
+            informationParams.AddRule(LayoutRules.Below, titleLabel.AsNative().Id);
             informationLabel.AsNative().SetPadding(Constants.Padding, 0, Constants.Padding, 0);
-            relativeLayout.AddView(informationLabel.AsNative(), params4);
+            relativeLayout.AddView(informationLabel.AsNative(), informationParams);
 
             // The relative layout fills the controller's whole view.
             View.AddView(relativeLayout, ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent);
