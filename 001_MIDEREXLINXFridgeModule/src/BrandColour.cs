@@ -3,7 +3,6 @@
  * parsed once from a hex string when the statics are first used.
  */
 using WelbeBex.Xplat.UI;
-using Javac = Android.Graphics.Color;
 
 namespace MIDEREX.LINX.FridgeModule
 {

@@ -56,12 +56,12 @@ namespace MIDEREX.LINX.FridgeModule
         
         public static Guid? GetFridgeGuid(int fridgeNumber)
         {
-            string gui = store.GetString(string.Format(BT_GUID, fridgeNumber));
-            if (gui != null)
+            string guid = store.GetString(string.Format(BT_GUID, fridgeNumber));
+            if (guid != null)
             {
                 // Guid.Parse throws FormatException if the stored text isn't a GUID; text written
                 // by SetFridgeGuid parses back.
-                return Guid.Parse(gui);
+                return Guid.Parse(guid);
             }
 
             return null;
@@ -123,8 +123,7 @@ namespace MIDEREX.LINX.FridgeModule
         public static double GetModeValueInCelsius(int fridgeNumber, int index)
         {
             // An unset mode reads as 0 in Celsius.
-            var value = store.GetDouble(string.Format(MODE_VALUE, fridgeNumber, index)) ?? 0;
-            return value;
+            return store.GetDouble(string.Format(MODE_VALUE, fridgeNumber, index)) ?? 0;
         }
 
         /// <summary>
@@ -228,8 +227,7 @@ namespace MIDEREX.LINX.FridgeModule
                     break;
                 }
 
-                bool isActive = IsActive(num);
-                if (isActive)
+                if (IsActive(num))
                 {
                     active++;
                 }
@@ -313,9 +311,9 @@ namespace MIDEREX.LINX.FridgeModule
             return IsCelsius(fridgeNumber) ? Strings.CelsiusShort : Strings.FahrenheitShort;
         }
 
-        public static string DegreesTempUnitsCharacter(int frigdeNumber)
+        public static string DegreesTempUnitsCharacter(int fridgeNumber)
         {
-            return IsCelsius(frigdeNumber) ? Strings.DegreesCelsius : Strings.DegreesFahrenheit;
+            return IsCelsius(fridgeNumber) ? Strings.DegreesCelsius : Strings.DegreesFahrenheit;
         }
 
 
@@ -362,8 +360,7 @@ namespace MIDEREX.LINX.FridgeModule
             // Go forwards
             for (int i = fridgeNumber + 1; i < numFridges; i++)
             {
-                bool act = IsActive(i);
-                if (act)
+                if (IsActive(i))
                 {
                     return i;
                 }
@@ -372,8 +369,7 @@ namespace MIDEREX.LINX.FridgeModule
             // Got to end, so go the opposite way
             for (int i = 0; i < fridgeNumber; i++)
             {
-                bool act = IsActive(i);
-                if (act)
+                if (IsActive(i))
                 {
                     return i;
                 }
@@ -393,8 +389,7 @@ namespace MIDEREX.LINX.FridgeModule
             // Go backwards
             for (int i = fridgeNumber - 1; i >= 0; i--)
             {
-                bool act = IsActive(i);
-                if (act)
+                if (IsActive(i))
                 {
                     return i;
                 }
@@ -404,8 +399,7 @@ namespace MIDEREX.LINX.FridgeModule
             int numFridges = GetNumberOfFridges();
             for (int i = numFridges - 1; i > fridgeNumber; i--)
             {
-                bool act = IsActive(i);
-                if (act)
+                if (IsActive(i))
                 {
                     return i;
                 }
